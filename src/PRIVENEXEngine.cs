@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -125,7 +126,7 @@ public static class Transfer {
 			if (File.Exists(tmp)) File.Delete(tmp);
 		}
 	}
-	static async Task Copy(Stream source, long length, string tmp, CancellationToken token,
+	internal static async Task Copy(Stream source, long length, string tmp, CancellationToken token,
 		Action<long, long> progress) {
 		byte[] buf = new byte[81920];
 		long total = 0;
@@ -142,6 +143,23 @@ public static class Transfer {
 		if (total == 0 || (length >= 0 && total != length))
 			throw new IOException("文件不完整，请重试。");
 		progress(total, length);
+	}
+}
+
+/// <summary>网络下载：收到响应头后报告模式（1 为已知长度，0 为未知），正文经 Transfer.Copy 写入临时文件。</summary>
+public static class NetworkDownload {
+	internal static readonly HttpClient Client = new HttpClient();
+	public static async Task Run(string url, string tmp, CancellationToken token,
+		Action<long, long> progress, Action<int> mode) {
+		using (HttpResponseMessage response = await Client.GetAsync(url,
+			HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false)) {
+			if (!response.IsSuccessStatusCode)
+				throw new HttpRequestException("下载失败，服务器返回 " + (int)response.StatusCode + "。");
+			long? length = response.Content.Headers.ContentLength;
+			mode(length.HasValue ? 1 : 0);
+			using (Stream body = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+				await Transfer.Copy(body, length ?? -1, tmp, token, progress).ConfigureAwait(false);
+		}
 	}
 }
 }
