@@ -43,6 +43,18 @@ public class Plugin {
 				"https://www.reaper.fm/reaplugs/reaplugs236_x64-install.exe"),
 		};
 	}
+	/// <summary>更新源：{"version": "…", "url": "…", "sha256": "…"}，sha256 可省略。</summary>
+	public static string UpdateFeed = "https://downloads.example/privenex/static/update.json";
+	/// <summary>读取更新源；版本不高于当前程序时返回 null，否则返回待校验的新版安装程序。</summary>
+	public static async Task<Plugin> CheckUpdate() {
+		var feed = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(
+			await NetworkDownload.Client.GetStringAsync(UpdateFeed).ConfigureAwait(false));
+		if (new Version(feed["version"]) <= Assembly.GetExecutingAssembly().GetName().Version) return null;
+		string hash;
+		feed.TryGetValue("sha256", out hash);
+		return new Plugin { Name = "PRIVENEX Audio", Version = feed["version"], Url = feed["url"],
+			FileName = Transfer.SafeName(new Uri(feed["url"])), UpdatePackage = true, ExpectedHash = hash };
+	}
 }
 
 public class Record {
