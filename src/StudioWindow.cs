@@ -12,11 +12,11 @@ namespace Privenex {
 public class StudioWindow : Window {
   static readonly Dictionary<string, BitmapImage> Images = new Dictionary<string, BitmapImage>();
   static readonly Dictionary<string, string> DarkColors = new Dictionary<string, string> {
-    {"#F8F7F6","#18181D"},{"#FFFFFF","#222227"},{"#E3DEDD","#45434A"},
-    {"#262226","#F4F0EB"},{"#645F61","#C1BBC0"},{"#B92337","#FF8398"},
-    {"#B32239","#AC2441"},{"#FFFEFF","#FFFFFF"},{"#FCE9EB","#412831"},
+    {Bg,"#18181D"},{Panel,"#222227"},{Edge,"#45434A"},
+    {TextColor,"#F4F0EB"},{Soft,"#C1BBC0"},{Red,"#FF8398"},
+    {PrimaryFill,"#AC2441"},{OnRed,"#FFFFFF"},{"#FCE9EB","#412831"},
     {"#FCEAEC","#402730"},{"#A91D31","#FFA1AD"},{"#5D3D42","#DED2D5"},
-    {"#00000000","#E2211B22"}
+    {HeroOverlay,"#E2211B22"}
   };
   /// <summary>
   /// These light values are the keys ApplyTheme looks up in DarkColors; a new colour needs an entry
@@ -30,7 +30,7 @@ public class StudioWindow : Window {
   /// follow the theme.
   /// </summary>
   static readonly ControlTemplate ButtonSkin = (ControlTemplate)XamlReader.Parse(
-    "<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='Button'><Border x:Name='shell' CornerRadius='6' BorderThickness='{TemplateBinding BorderThickness}' BorderBrush='{TemplateBinding BorderBrush}' Background='{TemplateBinding Background}' Padding='{TemplateBinding Padding}'><ContentPresenter HorizontalAlignment='Center' VerticalAlignment='Center'/></Border><ControlTemplate.Triggers><Trigger Property='IsMouseOver' Value='True'><Setter TargetName='shell' Property='Opacity' Value='0.83'/><Setter TargetName='shell' Property='BorderBrush' Value='#B92337'/></Trigger><Trigger Property='IsKeyboardFocused' Value='True'><Setter TargetName='shell' Property='BorderBrush' Value='#902036'/></Trigger><Trigger Property='IsPressed' Value='True'><Setter TargetName='shell' Property='Opacity' Value='0.65'/></Trigger></ControlTemplate.Triggers></ControlTemplate>");
+    "<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='Button'><Border x:Name='shell' CornerRadius='6' BorderThickness='{TemplateBinding BorderThickness}' BorderBrush='{TemplateBinding BorderBrush}' Background='{TemplateBinding Background}' Padding='{TemplateBinding Padding}'><ContentPresenter HorizontalAlignment='Center' VerticalAlignment='Center'/></Border><ControlTemplate.Triggers><Trigger Property='IsMouseOver' Value='True'><Setter TargetName='shell' Property='Opacity' Value='0.83'/><Setter TargetName='shell' Property='BorderBrush' Value='" + Red + "'/></Trigger><Trigger Property='IsKeyboardFocused' Value='True'><Setter TargetName='shell' Property='BorderBrush' Value='#902036'/></Trigger><Trigger Property='IsPressed' Value='True'><Setter TargetName='shell' Property='Opacity' Value='0.65'/></Trigger></ControlTemplate.Triggers></ControlTemplate>");
   static Color ThemeColor(string key) {
     string value;
     // Light colours double as dictionary keys; a key with no dark entry keeps its light value in
