@@ -22,9 +22,9 @@ public class Plugin {
 
 	public Plugin() {}
 	public Plugin(string id, string name, string kind, string format, string version, string author,
-		string info, string file, string url = null) {
+		string description, string fileName, string url = null) {
 		Id = id; Name = name; Kind = kind; Format = format; Version = version;
-		Author = author; Description = info; FileName = file; Url = url;
+		Author = author; Description = description; FileName = fileName; Url = url;
 	}
 	public static List<Plugin> Catalog() {
 		return new List<Plugin> {
