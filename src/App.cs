@@ -21,8 +21,7 @@ internal class App {
         return;
       }
       try {
-        var app = new Application();
-        app.Run(new MainWindow(Library.Load()));
+        new Application().Run(new MainWindow(Library.Load()));
       } catch (Exception ex) {
         MessageBox.Show("无法启动 PRIVENEX Audio。\n" + ex.GetBaseException().Message, "PRIVENEX Audio");
       }

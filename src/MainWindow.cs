@@ -61,7 +61,7 @@ public class MainWindow : StudioWindow {
       info.Children.Add(Label(plugin.Kind + " · " + plugin.Format + " · v" + plugin.Version + " · " + plugin.Author, 12, Soft));
       var about = Label(plugin.Description, 13, Soft); about.TextWrapping = TextWrapping.Wrap; Gap(about, 0, 6, 0, 0);
       info.Children.Add(about);
-      var p = plugin; var get = Btn("下载", () => Download(p), PrimaryFill, OnRed, "\uE896", false);
+      var get = Btn("下载", () => Download(plugin), PrimaryFill, OnRed, "\uE896", false);
       var card = Box(Panel, 8, Pad(16, 14, 16, 14), Edge);
       if (library.ListView) { Gap(get, 16, 0, 0, 0); card.Child = Pair(info, get); Gap(card, 0, 0, 0, 10); }
       else { Gap(get, 0, 12, 0, 0); get.HorizontalAlignment = HorizontalAlignment.Left; info.Children.Add(get); card.Child = info; card.Width = 280; Gap(card, 0, 0, 10, 10); }
